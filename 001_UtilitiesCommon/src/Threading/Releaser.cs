@@ -5,7 +5,7 @@ using Microsoft.VisualStudio.Threading;
 
 namespace Utilities.Common.Threading
 {
-    public readonly struct Releaser : IAsyncDisposable
+    public readonly struct Releaser : System.IAsyncDisposable
     {
         public Releaser(AsyncReaderWriterLock.Releaser releaser, Action onDispose)
         {

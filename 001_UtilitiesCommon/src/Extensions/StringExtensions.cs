@@ -1,0 +1,8 @@
+namespace Utilities.Common.Extensions
+{
+    public static class StringExtensions
+    {
+        public static bool IsNullOrWhiteSpace(this string? value) => string.IsNullOrWhiteSpace(value);
+    }
+
+}

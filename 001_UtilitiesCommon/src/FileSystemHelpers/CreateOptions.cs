@@ -1,0 +1,16 @@
+using System;
+
+namespace Utilities.Common.FileSystemHelpers
+{
+    [Flags]
+    public enum CreateOptions
+    {
+        None = 0,
+        CreationTime = 1,
+        LastAccessTime = 2,
+        LastWriteTime = 4,
+        FileSize = 8,
+        Name = 16,
+        Parent = 32,
+    }
+}
