@@ -461,7 +461,7 @@ namespace Utilities.Common.FileSystemHelpers
 
             cancellationToken.ThrowIfCancellationRequested();
 
-            foreach (var folder in Directory.EnumerateDirectories(path, pattern, SearchOption.TopDirectoryOnly))
+            foreach (var folder in Directory.EnumerateDirectories(path, "*", SearchOption.TopDirectoryOnly))
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
