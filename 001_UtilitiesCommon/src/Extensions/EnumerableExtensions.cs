@@ -61,11 +61,11 @@ namespace Utilities.Common.Extensions
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [Pure]
-        public static bool IsNullOrAny<T>(this IEnumerable<T>? source, Func<T, bool> predicate) => source is not null ? source is IReadOnlyCollection<T> readOnlyCollection ? readOnlyCollection.Count == 0 : source.Any(predicate) : true;
+        public static bool IsNullOrAny<T>(this IEnumerable<T>? source, Func<T, bool> predicate) => source is not null ? source is IReadOnlyCollection<T> readOnlyCollection ? readOnlyCollection.Count == 0 || source.Any(predicate) : source.Any(predicate) : true;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [Pure]
-        public static bool IsNullOrNotAny<T>(this IEnumerable<T>? source, Func<T, bool> predicate) => source is not null ? source is IReadOnlyCollection<T> readOnlyCollection ? readOnlyCollection.Count == 0 : source.Any(predicate) is false : true;
+        public static bool IsNullOrNotAny<T>(this IEnumerable<T>? source, Func<T, bool> predicate) => source is not null ? source is IReadOnlyCollection<T> readOnlyCollection ? readOnlyCollection.Count == 0 || source.Any(predicate) is false : source.Any(predicate) is false : true;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [Pure]
@@ -73,11 +73,11 @@ namespace Utilities.Common.Extensions
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [Pure]
-        public static bool IsNullOrAny<TKey, TValue>(this IDictionary<TKey, TValue>? source, Func<KeyValuePair<TKey, TValue>, bool> predicate) => source is not null ? source is IReadOnlyDictionary<TKey, TValue> dictionary ? dictionary.Count == 0 : source.Any(predicate) : true;
+        public static bool IsNullOrAny<TKey, TValue>(this IDictionary<TKey, TValue>? source, Func<KeyValuePair<TKey, TValue>, bool> predicate) => source is not null ? source is IReadOnlyDictionary<TKey, TValue> dictionary ? dictionary.Count == 0 || source.Any(predicate) : source.Any(predicate) : true;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [Pure]
-        public static bool IsNullOrNotAny<TKey, TValue>(this IDictionary<TKey, TValue>? source, Func<KeyValuePair<TKey, TValue>, bool> predicate) => source is not null ? source is IReadOnlyDictionary<TKey, TValue> dictionary ? dictionary.Count == 0 : source.Any(predicate) is false : true;
+        public static bool IsNullOrNotAny<TKey, TValue>(this IDictionary<TKey, TValue>? source, Func<KeyValuePair<TKey, TValue>, bool> predicate) => source is not null ? source is IReadOnlyDictionary<TKey, TValue> dictionary ? dictionary.Count == 0 || source.Any(predicate) is false : source.Any(predicate) is false : true;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [Pure]

@@ -99,7 +99,7 @@ namespace Utilities.Common.Extensions
                     }
                 }
             }
-            else
+            else if (compareResult)
             {
                 result = (T)exception;
             }
