@@ -58,7 +58,6 @@ namespace Utilities.Common.Threading
                 _queue.Clear();
                 _queueLimit = queueLimit;
                 _semaphore = new SemaphoreSlim(queueLimit);
-                _task!.Dispose();
                 _task = Task.CompletedTask;
             }
         }
@@ -214,7 +213,6 @@ namespace Utilities.Common.Threading
                 _taskCancellation = null;
                 _cancellationToken = CancellationToken.None;
                 _queue.Clear();
-                _task!.Dispose();
 
                 _task = Task.CompletedTask;
             }
