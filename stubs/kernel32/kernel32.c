@@ -188,7 +188,6 @@ void *FindFirstFileW(const uint16_t *file_name, WIN32_FIND_DATAW *data)
     char *path = utf16_to_utf8(file_name);
     char *slash = strrchr(path, '/');
     char *last = slash != NULL ? slash + 1 : path;
-    find_handle *handle = calloc(1, sizeof(find_handle));
 
     if (strpbrk(last, "*?") == NULL)
     {
@@ -197,12 +196,10 @@ void *FindFirstFileW(const uint16_t *file_name, WIN32_FIND_DATAW *data)
         if (*last == 0)
             errno = ENOENT;
         free(path);
-        if (found)
-            return handle;
-        free(handle);
-        return INVALID_HANDLE;
+        return found ? calloc(1, sizeof(find_handle)) : INVALID_HANDLE;
     }
 
+    find_handle *handle = calloc(1, sizeof(find_handle));
     handle->pattern = strdup(last);
     if (slash != NULL)
         *slash = 0;
