@@ -17,7 +17,7 @@ namespace Tests
         public void UnhandledExceptionIsLoggedIntoTheFolderThenTheCallbackRuns()
         {
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "logs");
-            object? callbackSender = null;
+            object? callbackSender = this;
             AppDomain.CurrentDomain.LogUnhandledException(folder, (sender, _) => callbackSender = sender);
 
             Exception exception;
@@ -30,9 +30,10 @@ namespace Tests
                 exception = ex;
             }
 
-            // Raising the real event would end the test host, so the handler that LogUnhandledException registered is called directly.
+            // Raising the real event would end the test host, so the handler that LogUnhandledException registered is called directly,
+            // with the null sender that .NET raises the event with.
             typeof(AppDomainExtensions).GetMethod("CurrentDomain_UnhandledException", BindingFlags.NonPublic | BindingFlags.Static)!
-                .Invoke(null, new object[] { AppDomain.CurrentDomain, new UnhandledExceptionEventArgs(exception, false) });
+                .Invoke(null, new object?[] { null, new UnhandledExceptionEventArgs(exception, false) });
 
             string log = Assert.Single(Directory.GetFiles(folder));
             Assert.Matches(@"^\d{2}(-\d{2}){5}-critical_domain_exception\.log$", Path.GetFileName(log));
@@ -40,7 +41,7 @@ namespace Tests
             Assert.Contains("outer failure", text);
             Assert.Contains("inner failure", text);
             Assert.Contains(nameof(UnhandledExceptionIsLoggedIntoTheFolderThenTheCallbackRuns), text);
-            Assert.Same(AppDomain.CurrentDomain, callbackSender);
+            Assert.Null(callbackSender);
             Directory.Delete(Path.GetDirectoryName(folder)!, true);
         }
 

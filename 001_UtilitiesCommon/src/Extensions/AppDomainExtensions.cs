@@ -34,7 +34,7 @@ namespace Utilities.Common.Extensions
         {
             DateTime now = DateTime.Now;
 
-            var appDomain = (AppDomain)sender;
+            var appDomain = sender as AppDomain ?? AppDomain.CurrentDomain;
 
             if (_appDomainInfos.TryGetValue(appDomain.Id, out var info))
             {
