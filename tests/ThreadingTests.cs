@@ -131,9 +131,47 @@ namespace Tests
         }
 
         [Fact]
+        public async Task LimitedTaskChainRunsTheRestAfterAFailureAndReportsIt()
+        {
+            var ran = new ConcurrentQueue<int>();
+            var gate = new TaskCompletionSource();
+            using var chain = new LimitedTaskChain(8);
+
+            await chain.EnqueueAsync(async () => await gate.Task).WaitAsync(Timeout);
+            await chain.EnqueueAsync(() => throw new InvalidOperationException("boom")).WaitAsync(Timeout);
+            await chain.EnqueueAsync(() => ran.Enqueue(1)).WaitAsync(Timeout);
+            await chain.EnqueueAsync(() => ran.Enqueue(2)).WaitAsync(Timeout);
+            Task waiting = chain.WaitHandleQueueAsync();
+            gate.SetResult();
+
+            await Assert.ThrowsAsync<InvalidOperationException>(() => waiting.WaitAsync(Timeout));
+            Assert.Equal(new[] { 1, 2 }, ran);
+        }
+
+        [Fact]
         public async Task LimitedTaskChainResetAndDisposeDropPendingWork()
         {
             Assert.Throws<ArgumentException>(() => new LimitedTaskChain(0));
+
+            var order = new ConcurrentQueue<string>();
+            var oldGate = new TaskCompletionSource();
+            var oldStarted = new TaskCompletionSource();
+            var newGate = new TaskCompletionSource();
+            var nextDone = new TaskCompletionSource();
+            using (var busy = new LimitedTaskChain(4))
+            {
+                await busy.EnqueueAsync(async () => { oldStarted.SetResult(); await oldGate.Task; order.Enqueue("old"); }).WaitAsync(Timeout);
+                await oldStarted.Task.WaitAsync(Timeout);
+                busy.Reset(4);
+                await busy.EnqueueAsync(async () => { await newGate.Task; order.Enqueue("new"); }).WaitAsync(Timeout);
+                await busy.EnqueueAsync(() => { order.Enqueue("next"); nextDone.SetResult(); }).WaitAsync(Timeout);
+                oldGate.SetResult();
+                await Task.Delay(50);
+                newGate.SetResult();
+                await nextDone.Task.WaitAsync(Timeout);
+            }
+
+            Assert.Equal(new[] { "old", "new", "next" }, order);
 
             var ran = new ConcurrentQueue<int>();
             var chain = new LimitedTaskChain(2);

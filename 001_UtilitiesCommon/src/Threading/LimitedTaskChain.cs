@@ -95,11 +95,19 @@ namespace Utilities.Common.Threading
 
         public Task EnqueueAsync(Func<CancellationToken, Task> taskGenerator, CancellationToken cancellationToken)
         {
-            CancellationToken token = _cancellationToken != CancellationToken.None
-                ? CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken, cancellationToken).Token
-                : cancellationToken;
+            CancellationTokenSource? linkedSource = _cancellationToken != CancellationToken.None
+                ? CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken, cancellationToken)
+                : null;
+            CancellationToken token = linkedSource?.Token ?? cancellationToken;
+            Func<CancellationToken, Task> disposingGenerator = async itemToken =>
+            {
+                using (linkedSource)
+                {
+                    await taskGenerator(itemToken).ConfigureAwait(false);
+                }
+            };
 
-            return HandleQueueAsync((taskGenerator, true, token));
+            return HandleQueueAsync((disposingGenerator, true, token));
         }
 
         public Task EnqueueAsync(Action action) => HandleQueueAsync((action, false, null));
@@ -108,11 +116,19 @@ namespace Utilities.Common.Threading
 
         public Task EnqueueAsync(Action<CancellationToken> action, CancellationToken cancellationToken)
         {
-            CancellationToken token = _cancellationToken != CancellationToken.None
-                ? CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken, cancellationToken).Token
-                : cancellationToken;
+            CancellationTokenSource? linkedSource = _cancellationToken != CancellationToken.None
+                ? CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken, cancellationToken)
+                : null;
+            CancellationToken token = linkedSource?.Token ?? cancellationToken;
+            Action<CancellationToken> disposingAction = itemToken =>
+            {
+                using (linkedSource)
+                {
+                    action(itemToken);
+                }
+            };
 
-            return HandleQueueAsync((action, false, token));
+            return HandleQueueAsync((disposingAction, false, token));
         }
 
         private async Task HandleQueueAsync((Delegate Delegate, Boolean IsTask, CancellationToken? Token) delegateInfo)
@@ -131,9 +147,12 @@ namespace Utilities.Common.Threading
 
         private Task CreateHadleQueueTaskAsync()
         {
+            CancellationToken cancellationToken = _cancellationToken;
+
             return Task.Run(async () =>
             {
                 Int32 tasksCount;
+                ExceptionDispatchInfo? error = null;
 
                 lock (_syncObj)
                 {
@@ -143,7 +162,7 @@ namespace Utilities.Common.Threading
                 Int32 counter = 0;
                 Int32 bucketSize = (Int32)(_queueLimit * 0.25);
 
-                while (tasksCount != 0 && !_cancellationToken.IsCancellationRequested)
+                while (tasksCount != 0 && !cancellationToken.IsCancellationRequested)
                 {
                     (Delegate Delegate, Boolean IsTask, CancellationToken? Token) delegateInfo = default;
                     lock (_syncObj)
@@ -159,34 +178,48 @@ namespace Utilities.Common.Threading
                         counter = 0;
                     }
 
-                    if (!delegateInfo.IsTask)
+                    try
                     {
-                        if (delegateInfo.Token.HasValue)
+                        if (!delegateInfo.IsTask)
                         {
-                            ((Action<CancellationToken>) delegateInfo.Delegate).Invoke(delegateInfo.Token.Value);
+                            if (delegateInfo.Token.HasValue)
+                            {
+                                ((Action<CancellationToken>) delegateInfo.Delegate).Invoke(delegateInfo.Token.Value);
+                            }
+                            else
+                            {
+                                ((Action) delegateInfo.Delegate).Invoke();
+                            }
+                        }
+                        else if (delegateInfo.Token.HasValue)
+                        {
+                            await ((Func<CancellationToken, Task>) delegateInfo.Delegate).Invoke(delegateInfo.Token
+                                    .Value)
+                                .ConfigureAwait(false);
                         }
                         else
                         {
-                            ((Action) delegateInfo.Delegate).Invoke();
+                            await ((Func<Task>) delegateInfo.Delegate).Invoke()
+                                .ConfigureAwait(false);
                         }
                     }
-                    else if (delegateInfo.Token.HasValue)
+                    catch (Exception exception)
                     {
-                        await ((Func<CancellationToken, Task>) delegateInfo.Delegate).Invoke(delegateInfo.Token
-                                .Value)
-                            .ConfigureAwait(false);
-                    }
-                    else
-                    {
-                        await ((Func<Task>) delegateInfo.Delegate).Invoke()
-                            .ConfigureAwait(false);
+                        error ??= ExceptionDispatchInfo.Capture(exception);
                     }
 
                     lock (_syncObj)
                     {
                         tasksCount = _queue.Count;
+
+                        if (tasksCount == 0 && !cancellationToken.IsCancellationRequested)
+                        {
+                            _task = Task.CompletedTask;
+                        }
                     }
                 }
+
+                error?.Throw();
             }).ContinueWith(t =>
             {
                 if (_cancellationToken.IsCancellationRequested)
@@ -200,6 +233,8 @@ namespace Utilities.Common.Threading
                         }
                     }
                 }
+
+                t.GetAwaiter().GetResult();
             }, TaskScheduler.Default);
         }
 
