@@ -57,14 +57,16 @@ namespace Utilities.Common.Threading
         /// </summary>
         public void Enqueue(Func<CancellationToken, Task> taskGenerator, CancellationToken cancellationToken)
         {
-            CancellationToken token = _cancellationToken != CancellationToken.None
-                ? CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken, cancellationToken).Token
-                : cancellationToken;
+            CancellationTokenSource? linkedSource = _cancellationToken != CancellationToken.None
+                ? CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken, cancellationToken)
+                : null;
+            CancellationToken token = linkedSource?.Token ?? cancellationToken;
             lock (_taskLocker)
             {
                 _task = _task.ContinueWith(_ => taskGenerator(token),
                         _cancellationToken, TaskContinuationOptions.None, TaskScheduler.Default)
                     .Unwrap();
+                _task.ContinueWith(_ => linkedSource?.Dispose(), TaskScheduler.Default);
             }
         }
 
@@ -97,13 +99,15 @@ namespace Utilities.Common.Threading
         /// </summary>
         public void Enqueue(Action<CancellationToken> action, CancellationToken cancellationToken)
         {
-            CancellationToken token = _cancellationToken != CancellationToken.None
-                ? CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken, cancellationToken).Token
-                : cancellationToken;
+            CancellationTokenSource? linkedSource = _cancellationToken != CancellationToken.None
+                ? CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken, cancellationToken)
+                : null;
+            CancellationToken token = linkedSource?.Token ?? cancellationToken;
             lock (_taskLocker)
             {
                 _task = _task.ContinueWith(_ => action(token),
                     _cancellationToken, TaskContinuationOptions.None, TaskScheduler.Default);
+                _task.ContinueWith(_ => linkedSource?.Dispose(), TaskScheduler.Default);
             }
         }
 
