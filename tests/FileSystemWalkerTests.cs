@@ -107,7 +107,8 @@ namespace Tests
                 FileSystemWalker.EnumerateEntries(_root, "*.txt").OrderBy(x => x, StringComparer.Ordinal));
             Assert.Equal(new[] { At("a.txt"), At("sub", "c.txt") },
                 FileSystemWalker.EnumerateEntries(_root, "*.txt", 2).OrderBy(x => x, StringComparer.Ordinal));
-            Assert.Equal(4, FileSystemWalker.EnumerateEntries(_root).Count());
+            Assert.Equal(new[] { At("a.txt"), At("b.log"), At("sub") + "/", At("sub", "c.txt"), At("sub", "deep") + "/", At("sub", "deep", "d.txt") },
+                FileSystemWalker.EnumerateEntries(_root).OrderBy(x => x, StringComparer.Ordinal));
         }
 
         [Fact]

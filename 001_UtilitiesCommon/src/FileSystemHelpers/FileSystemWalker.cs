@@ -449,7 +449,7 @@ namespace Utilities.Common.FileSystemHelpers
             }
             else
             {
-                foreach (var item in EnumerateEntriesNonWindows(physicalPath, pattern ?? string.Empty, 0, depthLimit, cancellationToken))
+                foreach (var item in EnumerateEntriesNonWindows(physicalPath, pattern, 0, depthLimit, cancellationToken))
                     yield return item;
             }
         }
@@ -465,11 +465,14 @@ namespace Utilities.Common.FileSystemHelpers
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
+                if (pattern == null)
+                    yield return folder.AsPath().EnsureTrailingSlash();
+
                 foreach (var subItem in EnumerateEntriesNonWindows(folder, pattern, depth, depthLimit, cancellationToken))
                     yield return subItem;
             }
 
-            foreach (var file in Directory.EnumerateFiles(path, pattern, SearchOption.TopDirectoryOnly))
+            foreach (var file in Directory.EnumerateFiles(path, pattern ?? "*", SearchOption.TopDirectoryOnly))
             {
                 yield return file;
             }
