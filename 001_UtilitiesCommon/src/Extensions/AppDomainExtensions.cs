@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
 
 namespace Utilities.Common.Extensions
 {
@@ -36,7 +37,9 @@ namespace Utilities.Common.Extensions
 
             var appDomain = sender as AppDomain ?? AppDomain.CurrentDomain;
 
-            if (_appDomainInfos.TryGetValue(appDomain.Id, out var info))
+            ref var info = ref CollectionsMarshal.GetValueRefOrNullRef(_appDomainInfos, appDomain.Id);
+
+            if (!Unsafe.IsNullRef(ref info))
             {
                 if (Interlocked.Exchange(ref info.enter, 1) == 0)
                 {

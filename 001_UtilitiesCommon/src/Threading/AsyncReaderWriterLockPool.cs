@@ -127,7 +127,7 @@ namespace Utilities.Common.Threading
             {
                 Value = value;
 
-                if (lifetimeTimeout != -1)
+                if (lifetimeTimeout > 0)
                 {
                     _lifetime = new Stopwatch();
                     _lifetime.Start();
