@@ -40,17 +40,17 @@ namespace Utilities.Common.FileSystemHelpers
             internal int nFileSizeLow;
             internal int dwReserved0;
             internal int dwReserved1;
-            private WIN32_FIND_DATA.fe _cFileName;
-            private WIN32_FIND_DATA.ff _cAlternateFileName;
+            private WIN32_FIND_DATA.FileNameBuffer _cFileName;
+            private WIN32_FIND_DATA.AlternateFileNameBuffer _cAlternateFileName;
             internal string cFileName
             {
                 get
                 {
                     unsafe
                     {
-                        fixed (char *chPtr1 = &this._cFileName.FixedElementField)
+                        fixed (char *namePtr = &this._cFileName.FixedElementField)
                         {
-                            return new string(chPtr1);
+                            return new string(namePtr);
                         }
                     }
                 }
@@ -61,13 +61,13 @@ namespace Utilities.Common.FileSystemHelpers
                 {
                     unsafe
                     {
-                        fixed (char *chPtr1 = &this._cFileName.FixedElementField)
+                        fixed (char *namePtr = &this._cFileName.FixedElementField)
                         {
-                            if ((int)*chPtr1 != 46)
+                            if (*namePtr != '.')
                                 return false;
-                            char ch = chPtr1[1];
-                            if ((int)ch != 0)
-                                return (int)ch == 46 && (int)chPtr1[2] == 0;
+                            char ch = namePtr[1];
+                            if (ch != '\0')
+                                return ch == '.' && namePtr[2] == '\0';
                             return true;
                         }
                     }
@@ -77,25 +77,25 @@ namespace Utilities.Common.FileSystemHelpers
             {
                 get
                 {
-                    return (this.dwFileAttributes & 16) == 0;
+                    return (this.dwFileAttributes & FILE_ATTRIBUTE_DIRECTORY) == 0;
                 }
             }
             internal bool IsNormalDirectory
             {
                 get
                 {
-                    if ((this.dwFileAttributes & 16) != 0)
+                    if ((this.dwFileAttributes & FILE_ATTRIBUTE_DIRECTORY) != 0)
                         return !this.IsRelativeDirectory;
                     return false;
                 }
             }
             [UnsafeValueType, StructLayout(LayoutKind.Sequential, Size = 520, CharSet = CharSet.Unicode)]
-            public struct fe
+            public struct FileNameBuffer
             {
                 public char FixedElementField;
             }
             [StructLayout(LayoutKind.Sequential, Size = 28, CharSet = CharSet.Unicode), UnsafeValueType]
-            public struct ff
+            public struct AlternateFileNameBuffer
             {
                 public char FixedElementField;
             }
@@ -134,19 +134,15 @@ namespace Utilities.Common.FileSystemHelpers
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        private static long FILETIMEToUnixTimeStamp(FILETIME time)
+        private static long FILETIMEToInt64(FILETIME time)
         {
-            long num = time.dwHighDateTime;
-            ulong num2 = (uint)time.dwLowDateTime;
-            return (num << 32) + (long)num2;
+            return ((long)time.dwHighDateTime << 32) + (uint)time.dwLowDateTime;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private static DateTime FILETIMEToDateTimeUtc(FILETIME time)
         {
-            long num = time.dwHighDateTime;
-            ulong num2 = (ulong)time.dwLowDateTime;
-            return DateTime.FromFileTimeUtc((num << 32) | (uint)num2);
+            return DateTime.FromFileTimeUtc(((long)time.dwHighDateTime << 32) | (uint)time.dwLowDateTime);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -160,7 +156,7 @@ namespace Utilities.Common.FileSystemHelpers
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            List<(T item1, string item2, string item3)> folders = new List<(T item1, string item2, string item3)>();
+            List<(T folder, string fullPath, string internalPath)> folders = new List<(T folder, string fullPath, string internalPath)>();
             IntPtr findHandle = INVALID_HANDLE_VALUE;
             try
             {
@@ -179,19 +175,19 @@ namespace Utilities.Common.FileSystemHelpers
                         if ((findData.dwFileAttributes & FileAttributes.Directory) != 0 &&
                            (findData.dwFileAttributes & FileAttributes.ReparsePoint) == 0)
                         {
-                            var folder = addFolder.Invoke(node, fullPath, internalPath, FILETIMEToUnixTimeStamp(findData.ftLastWriteTime));
+                            var folder = addFolder.Invoke(node, fullPath, internalPath, FILETIMEToInt64(findData.ftLastWriteTime));
                             folders.Add((folder, fullPath, internalPath));
                         }
                         else if ((findData.dwFileAttributes & FileAttributes.Directory) == 0)
                         {
-                            addFile.Invoke(node, fullPath, internalPath, FILETIMEToUnixTimeStamp(findData.ftLastWriteTime));
+                            addFile.Invoke(node, fullPath, internalPath, FILETIMEToInt64(findData.ftLastWriteTime));
                         }
 
                     } while (!cancellationToken.IsCancellationRequested && FindNextFile(findHandle, out findData));
 
                     folders.AsParallel().ForAll(entity =>
                     {
-                        GetEntriesForNodeNonParallel(entity.item1, entity.item2, entity.item3, addFolder, addFile,
+                        GetEntriesForNodeNonParallel(entity.folder, entity.fullPath, entity.internalPath, addFolder, addFile,
                             cancellationToken);
                     });
                 }
@@ -246,11 +242,11 @@ namespace Utilities.Common.FileSystemHelpers
                         if ((findData.dwFileAttributes & FileAttributes.Directory) != 0 &&
                            (findData.dwFileAttributes & FileAttributes.ReparsePoint) == 0)
                         {
-                            node = addFolder.Invoke(node, physicalPath, nodePath, entryName, FILETIMEToUnixTimeStamp(findData.ftLastWriteTime));
+                            node = addFolder.Invoke(node, physicalPath, nodePath, entryName, FILETIMEToInt64(findData.ftLastWriteTime));
                         }
                         else if ((findData.dwFileAttributes & FileAttributes.Directory) == 0)
                         {
-                            node = addFile.Invoke(node, physicalPath, nodePath, entryName, FILETIMEToUnixTimeStamp(findData.ftLastWriteTime));
+                            node = addFile.Invoke(node, physicalPath, nodePath, entryName, FILETIMEToInt64(findData.ftLastWriteTime));
                         }
                     } while (!cancellationToken.IsCancellationRequested && FindNextFile(findHandle, out findData));
                 }
@@ -289,14 +285,14 @@ namespace Utilities.Common.FileSystemHelpers
                            (findData.dwFileAttributes & FileAttributes.ReparsePoint) == 0)
                         {
                             var folder = addFolder.Invoke(node, fullPath, internalPath,
-                                FILETIMEToUnixTimeStamp(findData.ftLastWriteTime));
+                                FILETIMEToInt64(findData.ftLastWriteTime));
 
                             GetEntriesForNodeNonParallel(folder, fullPath, internalPath,
                                 addFolder, addFile, cancellationToken);
                         }
                         else if ((findData.dwFileAttributes & FileAttributes.Directory) == 0)
                         {
-                            addFile.Invoke(node, fullPath, internalPath, FILETIMEToUnixTimeStamp(findData.ftLastWriteTime));
+                            addFile.Invoke(node, fullPath, internalPath, FILETIMEToInt64(findData.ftLastWriteTime));
                         }
 
                     } while (!cancellationToken.IsCancellationRequested && FindNextFile(findHandle, out findData));
@@ -665,12 +661,12 @@ namespace Utilities.Common.FileSystemHelpers
                        (findData.dwFileAttributes & FileAttributes.ReparsePoint) == 0)
                     {
                         newEntry = createFolder.Invoke(parent, physicalPath, nodePath,
-                            FILETIMEToUnixTimeStamp(findData.ftLastWriteTime));
+                            FILETIMEToInt64(findData.ftLastWriteTime));
                     }
                     else if ((findData.dwFileAttributes & FileAttributes.Directory) == 0)
                     {
                         newEntry = createFile.Invoke(parent, physicalPath, nodePath,
-                            FILETIMEToUnixTimeStamp(findData.ftLastWriteTime));
+                            FILETIMEToInt64(findData.ftLastWriteTime));
                     }
                 }
             }
@@ -694,7 +690,7 @@ namespace Utilities.Common.FileSystemHelpers
                     if (findHandle != INVALID_HANDLE_VALUE)
                     {
                         newEntry = createFolder.Invoke(parent, physicalPath, nodePath,
-                            FILETIMEToUnixTimeStamp(findData.ftLastWriteTime));
+                            FILETIMEToInt64(findData.ftLastWriteTime));
                     }
                 }
                 finally
