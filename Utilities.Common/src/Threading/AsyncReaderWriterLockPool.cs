@@ -35,13 +35,13 @@ namespace Utilities.Common.Threading
                         Interlocked.Decrement(ref _waitReadingCounter);
                         break;
                     case HeldMode.WaitWriting:
-                        Interlocked.Decrement(ref _waitWritingConter);
+                        Interlocked.Decrement(ref _waitWritingCounter);
                         break;
                     case HeldMode.Read:
                         Interlocked.Decrement(ref _readCounter);
                         break;
-                    case HeldMode.Wrtie:
-                        Interlocked.Decrement(ref _writeConter);
+                    case HeldMode.Write:
+                        Interlocked.Decrement(ref _writeCounter);
                         break;
                     default:
                         throw new ArgumentException(message: "invalid held mode", nameof(mode));
@@ -69,13 +69,13 @@ namespace Utilities.Common.Threading
                         Interlocked.Increment(ref _waitReadingCounter);
                         break;
                     case HeldMode.WaitWriting:
-                        Interlocked.Increment(ref _waitWritingConter);
+                        Interlocked.Increment(ref _waitWritingCounter);
                         break;
                     case HeldMode.Read:
                         Interlocked.Increment(ref _readCounter);
                         break;
-                    case HeldMode.Wrtie:
-                        Interlocked.Increment(ref _writeConter);
+                    case HeldMode.Write:
+                        Interlocked.Increment(ref _writeCounter);
                         break;
                     default:
                         throw new ArgumentException(message: "invalid held mode", nameof(mode));
@@ -91,16 +91,16 @@ namespace Utilities.Common.Threading
             public Int32 ReadHeldCount => _readCounter;
             public Int32 WaitReadingHeldCount => _waitReadingCounter;
 
-            public Boolean IsWaitAnyLock => _waitReadingCounter > 0 || _waitWritingConter > 0;
+            public Boolean IsWaitAnyLock => _waitReadingCounter > 0 || _waitWritingCounter > 0;
 
             public Boolean IsWaitReadLock => _waitReadingCounter > 0;
 
-            public Boolean IsWaitWriteLock => _waitWritingConter > 0;
+            public Boolean IsWaitWriteLock => _waitWritingCounter > 0;
 
-            public Boolean IsAnyLockHeld => _readCounter > 0 || _writeConter > 0;
+            public Boolean IsAnyLockHeld => _readCounter > 0 || _writeCounter > 0;
             public Boolean IsReadLockHeld => _readCounter > 0;
 
-            public Boolean IsWriteLockHeld => _writeConter > 0;
+            public Boolean IsWriteLockHeld => _writeCounter > 0;
 
             public Boolean IsExpired => _lifetimeTimeout != -1 && _lifetime!.ElapsedMilliseconds > _lifetimeTimeout && _captureCount == 0;
 
@@ -115,9 +115,9 @@ namespace Utilities.Common.Threading
 
             private Int32 _captureCount;
             private Int32 _readCounter;
-            private Int32 _writeConter;
+            private Int32 _writeCounter;
             private Int32 _waitReadingCounter;
-            private Int32 _waitWritingConter;
+            private Int32 _waitWritingCounter;
 
             #endregion
 
@@ -151,7 +151,7 @@ namespace Utilities.Common.Threading
             WaitReading,
             Read,
             WaitWriting,
-            Wrtie,
+            Write,
         }
 
         #endregion
@@ -202,10 +202,10 @@ namespace Utilities.Common.Threading
             {
                 AsyncReaderWriterLock.Releaser releaser = await locker.Value.WriteLockAsync(cancellationToken);
 
-                locker.Held(HeldMode.Wrtie);
+                locker.Held(HeldMode.Write);
                 return new Releaser(releaser, onDispose: () =>
                 {
-                    locker.Release(HeldMode.Wrtie);
+                    locker.Release(HeldMode.Write);
                     locker.Free();
                 });
             }

@@ -9,7 +9,7 @@ namespace Utilities.Common.Threading
 {
     public sealed class LimitedTaskChain : IDisposable
     {
-        #region Properties
+        #region Fields
 
         private readonly Object _syncObj;
         private Queue<(Delegate Delegate, Boolean IsTask, CancellationToken? Token)> _queue = default!;
@@ -140,12 +140,12 @@ namespace Utilities.Common.Threading
 
                 if (_task.IsCanceled || _task.IsFaulted || _task.IsCompleted)
                 {
-                    _task = CreateHadleQueueTaskAsync();
+                    _task = CreateHandleQueueTaskAsync();
                 }
             }
         }
 
-        private Task CreateHadleQueueTaskAsync()
+        private Task CreateHandleQueueTaskAsync()
         {
             CancellationToken cancellationToken = _cancellationToken;
 
